@@ -72,7 +72,7 @@ namespace ALTATRA.NET.UdpServer
         {
             bool b;
             //检查服务器是否已经打开
-            m_ServerMutex = new Mutex(true, "Data_SERVER", out b);
+            m_ServerMutex = new Mutex(false, "Data_SERVER", out b);
             if (!b)
             {
                 throw new Exception("服务器已经启动,请不要重复启动!");
@@ -285,17 +285,12 @@ namespace ALTATRA.NET.UdpServer
                 iar.AsyncWaitHandle.Close();
                 if (serverStart)
                 {
-                    // Starting the next receive before EndReceiveFrom lets it overwrite
-                    // tempReceiveData and tempRemotePoint while this callback still reads them.
-                    AsyncBeginReceive();
                     //获取实际接收到的数据长度
                     int receiveSize = server.EndReceiveFrom(iar, ref tempRemotePoint);
                     // Copies exactly the received length, so each BufferData owns its bytes apart
                     // from the shared buffer.
                     byte[] data = new byte[receiveSize];
                     Array.Copy(tempReceiveData, data, receiveSize);
-                    // tempRemotePoint is passed by reference and the next receive reassigns it, so
-                    // the stored endpoint may not stay fixed.
                     BufferData buffer = new BufferData(tempRemotePoint, data);
 
                     //添加到接收数据队列
@@ -309,6 +304,10 @@ namespace ALTATRA.NET.UdpServer
             {
 
             }
+            // The next receive starts only after this datagram is copied and queued, since all
+            // receives share tempReceiveData and tempRemotePoint; it also starts after a failed
+            // EndReceiveFrom, so the server keeps receiving.
+            AsyncBeginReceive();
         }
 
 

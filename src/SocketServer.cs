@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
@@ -89,9 +90,9 @@ namespace ALTATRA.NET.UdpServer
             if (serverStart)
                 return ;
             server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            // Sized from the socket's receive buffer so any single datagram fits; the bytes are
+            // Sized for the largest UDP datagram, so any single datagram fits; the bytes are
             // copied out per message because this array is reused.
-            tempReceiveData = new byte[server.ReceiveBufferSize];
+            tempReceiveData = new byte[65536];
             //创建一个IPEndPoint实例
             IPAddress[] ip = Dns.GetHostAddresses(Dns.GetHostName());
             // Falls back to the first address when no IPv4 one exists; with an empty address list
@@ -108,13 +109,27 @@ namespace ALTATRA.NET.UdpServer
             IPEndPoint ipep = new IPEndPoint(address, serverPort);
 
             localIp = address;
-            //计算广播地址
-            string temp = localIp.ToString();
-            int index = temp.LastIndexOf('.');
-            temp = temp.Substring(0, index + 1);
-            brodcastIp = temp + "255";
+            //计算广播地址:本机地址所在网卡的子网掩码,找不到网卡时按255.255.255.0
+            byte[] mask = { 255, 255, 255, 0 };
+            foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (UnicastIPAddressInformation item in ni.GetIPProperties().UnicastAddresses)
+                    if (item.Address.Equals(localIp))
+                        mask = item.IPv4Mask.GetAddressBytes();
+            byte[] temp = localIp.GetAddressBytes();
+            for (int i = 0; i < temp.Length; i++)
+                temp[i] |= (byte)~mask[i];
+            brodcastIp = new IPAddress(temp).ToString();
 
-            server.Bind(ipep);
+            try
+            {
+                server.Bind(ipep);
+            }
+            catch
+            {
+                //端口被占用时关闭创建的套接字
+                server.Close();
+                throw;
+            }
             // Must be true before the handler threads start, since their loop exits as soon as it
             // sees false.
             serverStart = true;
@@ -122,7 +137,7 @@ namespace ALTATRA.NET.UdpServer
             //初始化并启动线程
             threadDataHandler = new Thread[threadDataHandlerNum];
             // The count is read here, so changing ThreadDataHandlerNum after Start has no effect
-            // until the next Start; Stop also loops over the current value.
+            // until the next Start; Stop loops over the threads started here.
             for (int i = 0; i < threadDataHandlerNum; i++)
             {
                 threadDataHandler[i] = new Thread(new ThreadStart(HandlerReceivedData));
@@ -139,7 +154,7 @@ namespace ALTATRA.NET.UdpServer
             try
             {
                 //停止线程
-                for (int i = 0; i < threadDataHandlerNum; i++)
+                for (int i = 0; threadDataHandler != null && i < threadDataHandler.Length; i++)
                 {
                     // Aborting is the only way out for a thread blocked inside a handler; the
                     // others leave their loop once serverStart turns false.
@@ -147,7 +162,8 @@ namespace ALTATRA.NET.UdpServer
                         threadDataHandler[i].Abort();
                 }
                 //关闭服务器
-                server.Close();
+                if (server != null)
+                    server.Close();
                 serverStart = false;
                 server = null;
                 if (m_ServerMutex != null)
@@ -265,9 +281,14 @@ namespace ALTATRA.NET.UdpServer
                     // All receives share tempReceiveData and tempRemotePoint, so only one receive
                     // may be pending at a time.
                     server.BeginReceiveFrom(tempReceiveData, 0,
-                        server.ReceiveBufferSize, SocketFlags.None, ref tempRemotePoint,
+                        tempReceiveData.Length, SocketFlags.None, ref tempRemotePoint,
                         new AsyncCallback(AsyncReceiveCallback), this);
                 }
+            }
+            catch (SocketException)
+            {
+                //暂时的套接字错误,重新开始接收
+                AsyncBeginReceive();
             }
             catch
             {
@@ -380,15 +401,17 @@ namespace ALTATRA.NET.UdpServer
             // lock.
             while (serverStart)
             {
+                BufferData right = null;
                 lock (receivedBuffer)
                 {
                     if (receivedBuffer.Count > 0)
                     {
-                        BufferData right = receivedBuffer.Dequeue();
-                        if (iRceivedDataHandler != null)
-                            iRceivedDataHandler.ReceivedDataHandler(right);
+                        right = receivedBuffer.Dequeue();
                     }
                 }
+                //在锁外处理,处理时不阻塞接收和其他处理线程
+                if (right != null && iRceivedDataHandler != null)
+                    iRceivedDataHandler.ReceivedDataHandler(right);
             }
         }
     }

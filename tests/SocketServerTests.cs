@@ -34,9 +34,9 @@ namespace ALTATRA.NET.UdpServer.Tests
     //所有创建SocketServer的测试都在这个类中,xunit逐个运行,因为互斥体是进程范围的
     public class SocketServerTests
     {
-        static UdpClient Client(int port)
+        static UdpClient Client(int port, string address = "0.0.0.0")
         {
-            UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+            UdpClient client = new UdpClient(new IPEndPoint(IPAddress.Parse(address), port));
             client.Client.ReceiveTimeout = 3000;
             return client;
         }
@@ -154,14 +154,16 @@ namespace ALTATRA.NET.UdpServer.Tests
             SocketServer server = new SocketServer(39160);
             UdpClient client = Client(39161);
             UdpClient other = Client(39162);
+            //命名空间中的主机地址是127.0.0.1/8,子网广播地址是127.255.255.255
+            UdpClient subnet = Client(39163, "127.255.255.255");
             try
             {
                 server.ClientPort = 39161;
                 server.Start();
                 server.Broadcast("b1");
                 Assert.Equal("b1", ReceiveText(client));
-                server.Broadcast("b2", 39162);
-                Assert.Equal("b2", ReceiveText(other));
+                server.Broadcast("b2", 39163);
+                Assert.Equal("b2", ReceiveText(subnet));
                 server.Multicast("m1");
                 Assert.Equal("m1", ReceiveText(client));
                 server.Multicast("m2", 39162);
@@ -172,6 +174,7 @@ namespace ALTATRA.NET.UdpServer.Tests
                 server.Stop();
                 client.Close();
                 other.Close();
+                subnet.Close();
             }
         }
 

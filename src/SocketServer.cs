@@ -48,7 +48,7 @@ namespace ALTATRA.NET.UdpServer
 
         //定义服务器的IP，broadcastIp和localip
         private IPAddress localIp;
-        private string brodcastIp;
+        private string broadcastIp;
 
         //接收到的数据的队列
         private Queue<BufferData> receivedBuffer;
@@ -71,10 +71,10 @@ namespace ALTATRA.NET.UdpServer
 
         public SocketServer(int port)
         {
-            bool b;
+            bool createdNew;
             //检查服务器是否已经打开
-            m_ServerMutex = new Mutex(false, "Data_SERVER", out b);
-            if (!b)
+            m_ServerMutex = new Mutex(false, "Data_SERVER", out createdNew);
+            if (!createdNew)
             {
                 throw new Exception("服务器已经启动,请不要重复启动!");
             }
@@ -118,7 +118,7 @@ namespace ALTATRA.NET.UdpServer
             byte[] temp = localIp.GetAddressBytes();
             for (int i = 0; i < temp.Length; i++)
                 temp[i] |= (byte)~mask[i];
-            brodcastIp = new IPAddress(temp).ToString();
+            broadcastIp = new IPAddress(temp).ToString();
 
             try
             {
@@ -225,7 +225,7 @@ namespace ALTATRA.NET.UdpServer
         /// <param name="data">需要发送的数据</param>
         public void Broadcast(string data)
         {
-            SendToClient(brodcastIp, data);
+            SendToClient(broadcastIp, data);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace ALTATRA.NET.UdpServer
         /// <param name="port">指定发送的端口</param>
         public void Broadcast(string data, int port)
         {
-            SendToClient(brodcastIp, port, data);
+            SendToClient(broadcastIp, port, data);
         }
 
         /// <summary>
@@ -401,17 +401,17 @@ namespace ALTATRA.NET.UdpServer
             // lock.
             while (serverStart)
             {
-                BufferData right = null;
+                BufferData buffer = null;
                 lock (receivedBuffer)
                 {
                     if (receivedBuffer.Count > 0)
                     {
-                        right = receivedBuffer.Dequeue();
+                        buffer = receivedBuffer.Dequeue();
                     }
                 }
                 //在锁外处理,处理时不阻塞接收和其他处理线程
-                if (right != null && iRceivedDataHandler != null)
-                    iRceivedDataHandler.ReceivedDataHandler(right);
+                if (buffer != null && iRceivedDataHandler != null)
+                    iRceivedDataHandler.ReceivedDataHandler(buffer);
             }
         }
     }
